@@ -127,6 +127,7 @@ public class CreateScript : MonoBehaviour, IClick
     }
 
     private void LoadDirectories() {
+        Directory.CreateDirectory(Application.persistentDataPath + "/Boards");
         string[] directories = Directory.GetDirectories(Application.persistentDataPath + $"/Boards");
 
         int h = 0;
@@ -187,6 +188,7 @@ public class CreateScript : MonoBehaviour, IClick
 
         List<Duel> _allNewDuels = new List<Duel>();
         string[] files = Directory.GetFiles(_path + "/Duels");
+        Array.Sort(files);
         for(int i = 0; i < files.Length; i++) {
             _allNewDuels.Add(BoardSaver.LoadDuelFromPath(files[i]));
             _allNewDuels[i].index = i;
@@ -223,6 +225,7 @@ public class CreateScript : MonoBehaviour, IClick
         }
 
         string[] files = Directory.GetFiles(Application.persistentDataPath + $"/Boards/" + board.boardName + "/Duels");
+        Array.Sort(files);
         for(int i = 0; i < files.Length; i++) {
             Duel _saveDuel = BoardSaver.LoadDuelFromPath(files[i]);
             _saveDuel.index = i;
@@ -446,6 +449,7 @@ public class CreateScript : MonoBehaviour, IClick
                     BoardSaver.SaveQuestion(_question);
                 }
             }
+            BoardSaver.SaveBoard(board);
 
             newBoard = false;
         }
@@ -978,6 +982,7 @@ public class CreateScript : MonoBehaviour, IClick
         duelCollumDropdown.AddOptions(_allOptions);
 
         string[] _files = Directory.GetFiles(Application.persistentDataPath + $"/Boards/" + board.boardName + "/Duels");
+        Array.Sort(_files);
         for(int i = 0; i < _files.Length; i++) {
             DuelItemScript _itemIns = Instantiate(duelPrefab, duelHolder).GetComponent<DuelItemScript>();
             Duel _duel = BoardSaver.LoadDuelFromPath(_files[i]);
@@ -1108,6 +1113,7 @@ public class CreateScript : MonoBehaviour, IClick
 
     public void DeleteDuelYes() {
         string[] _files = Directory.GetFiles(Application.persistentDataPath + $"/Boards/" + board.boardName + "/Duels");
+        Array.Sort(_files);
 
         File.Delete(_files[deleteDuel]);
         Destroy(duelHolder.GetChild(deleteDuel + 1).gameObject);

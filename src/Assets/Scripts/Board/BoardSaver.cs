@@ -1,0 +1,62 @@
+using System.IO;
+using UnityEngine;
+
+public static class BoardSaver {
+    private static string boardPath;
+
+    public static BoardData LoadBoard(string _path) {
+        boardPath = _path;
+        try {
+            return JsonUtility.FromJson<BoardData>(File.ReadAllText(_path + "/Board.BLB"));
+        } catch { return null; }
+    }
+
+    public static void SaveBoard(BoardData _board) {
+        boardPath = Application.persistentDataPath + "/Boards/" + _board.boardName;
+        SaveBoardToPath(_board, boardPath);
+    }
+
+    public static void SaveBoardToPath(BoardData _board, string _path) {
+        Directory.CreateDirectory(_path + "/Questions");
+        Directory.CreateDirectory(_path + "/Duels");
+        File.WriteAllText(_path + "/Board.BLB", JsonUtility.ToJson(_board));
+    }
+
+    public static Question LoadQuestion(string _name) {
+        return LoadQuestionFromPath(boardPath + "/Questions/" + _name + ".BLQ");
+    }
+
+    public static void SaveQuestion(Question _question) {
+        SaveQuestionToPath(_question, boardPath + "/Questions");
+    }
+
+    public static void SaveQuestionToPath(Question _question, string _path) {
+        Directory.CreateDirectory(_path);
+        File.WriteAllText(_path + $"/Q-{_question.categorie}-{_question.index}.BLQ", JsonUtility.ToJson(_question));
+    }
+
+    public static Question LoadQuestionFromPath(string _path) {
+        try {
+            return JsonUtility.FromJson<Question>(File.ReadAllText(_path));
+        } catch { return null; }
+    }
+
+    public static Duel LoadDuel(int _index) {
+        return LoadDuelFromPath(boardPath + $"/Duels/Duel-{_index:000}.BLD");
+    }
+
+    public static void SaveDuel(Duel _duel) {
+        SaveDuelToPath(_duel, boardPath + "/Duels");
+    }
+
+    public static void SaveDuelToPath(Duel _duel, string _path) {
+        Directory.CreateDirectory(_path);
+        File.WriteAllText(_path + $"/Duel-{_duel.index:000}.BLD", JsonUtility.ToJson(_duel));
+    }
+
+    public static Duel LoadDuelFromPath(string _path) {
+        try {
+            return JsonUtility.FromJson<Duel>(File.ReadAllText(_path));
+        } catch { return null; }
+    }
+}
