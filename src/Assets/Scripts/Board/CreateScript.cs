@@ -1117,6 +1117,9 @@ public class CreateScript : MonoBehaviour, IClick
 
         File.Delete(_files[deleteDuel]);
         Destroy(duelHolder.GetChild(deleteDuel + 1).gameObject);
+        if(currDuel == null || currDuel.index == deleteDuel) {
+            ShowNoDuel();
+        }
 
         for(int i = deleteDuel + 1; i < _files.Length; i++) {
             Duel _duel = BoardSaver.LoadDuelFromPath(_files[i]);
@@ -1133,9 +1136,6 @@ public class CreateScript : MonoBehaviour, IClick
         }
 
         File.Delete(_files[_files.Length - 1]);
-        if(currDuel == null || currDuel.index == deleteDuel) {
-            ShowNoDuel();
-        }
 
         deleteDuelObj.SetActive(false);
     }
