@@ -67,8 +67,8 @@ public abstract class SceneTest : IDisposable
                 z.Write(Enumerable.Range(0, _width * 3).Select(_ => (byte)random.Next(256)).ToArray());
             }
         }
-        var png = new MemoryStream(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
-        png.Seek(0, SeekOrigin.End);
+        var png = new MemoryStream();
+        png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
         void Chunk(string _type, byte[] _data)
         {
             png.Write(BitConverter.GetBytes(_data.Length).Reverse().ToArray());
