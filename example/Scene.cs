@@ -62,14 +62,14 @@ public class Scene
                 foreach (string text in new[] { "name", "punkte", "antwort" }) scene.Child(text, n["playerItemPrefab"].transform).AddComponent<TMP_Text>();
                 n["QuestionHandler"].transform.SetParent(n["questionPanel"].transform);
                 n["BoardHandler"].transform.SetParent(n["boardPanel"].transform);
-                foreach (string image in new[] { "host_Image", "client_Image" })
-                {
-                    var rect = (RectTransform)n[image].transform;
-                    rect.SetParent(n[image.Replace("Image", "ImageContainer")].transform);
-                    rect.anchorMin = new Vector2(0, 0);
-                    rect.anchorMax = new Vector2(1, 1);
-                }
+                var hostImage = (RectTransform)n["host_Image"].transform;
+                hostImage.SetParent(n["host_ImageContainer"].transform);
+                hostImage.anchorMin = new Vector2(0, 0);
+                hostImage.anchorMax = new Vector2(1, 1);
                 var questionHandler = n["QuestionHandler"].GetComponent<QuestionHandler>();
+                n["client_Image"].transform.SetParent(null);
+                n["client_Image"] = n["client_ImageContainer"];
+                typeof(QuestionHandler).GetField("client_Image", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(questionHandler, n["client_Image"].AddComponent<RawImage>());
                 var guessInput = n["guessInput"].GetComponent<TMP_InputField>();
                 guessInput.onValueChanged.AddListener(_ => questionHandler.ChangeTextFieldInput());
                 guessInput.onSelect.AddListener(_ => questionHandler.SelectInput(true));
@@ -170,8 +170,9 @@ public class Scene
         int peer = 0;
         if (game)
         {
-            peer = words[0] == "host" ? 0 : int.Parse(words[0]) + 1;
-            words = words.Skip(1).ToArray();
+            peer = words[0] == "host" ? 0 : int.TryParse(words[0], out int player) ? player + 1 : -1;
+            words = peer < 0 ? words : words.Skip(1).ToArray();
+            peer = Math.Max(peer, 0);
         }
         switch (words[0])
         {
