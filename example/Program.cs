@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.IO;
 using UnityEngine;
 
 public static class Program
@@ -14,7 +13,7 @@ public static class Program
         }
         if (_args.Length == 3 && _args[0] == "game" && int.TryParse(_args[2], out int players))
         {
-            if (!File.Exists(Application.persistentDataPath + "/Boards/" + _args[1] + "/Board.BLB"))
+            if (BoardSaver.LoadBoard(Application.persistentDataPath + "/Boards/" + _args[1]) == null)
             {
                 Console.WriteLine($"No board \"{_args[1]}\" under {Application.persistentDataPath}/Boards: make it in the editor first.");
                 return 1;

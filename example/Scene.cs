@@ -1,7 +1,6 @@
 // The host's part, as Unity and the lobby would do it: builds a scene's objects as the scene file holds them,
 // runs Awake, Start and the frames, and carries out a person's input lines.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;

@@ -6,9 +6,7 @@ public static class BoardSaver {
 
     public static BoardData LoadBoard(string _path) {
         boardPath = _path;
-        try {
-            return JsonUtility.FromJson<BoardData>(File.ReadAllText(_path + "/Board.BLB"));
-        } catch { return null; }
+        return Load<BoardData>(_path + "/Board.BLB");
     }
 
     public static void SaveBoard(BoardData _board) {
@@ -36,9 +34,7 @@ public static class BoardSaver {
     }
 
     public static Question LoadQuestionFromPath(string _path) {
-        try {
-            return JsonUtility.FromJson<Question>(File.ReadAllText(_path));
-        } catch { return null; }
+        return Load<Question>(_path);
     }
 
     public static Duel LoadDuel(int _index) {
@@ -55,8 +51,12 @@ public static class BoardSaver {
     }
 
     public static Duel LoadDuelFromPath(string _path) {
+        return Load<Duel>(_path);
+    }
+
+    private static T Load<T>(string _path) where T : class {
         try {
-            return JsonUtility.FromJson<Duel>(File.ReadAllText(_path));
+            return JsonUtility.FromJson<T>(File.ReadAllText(_path));
         } catch { return null; }
     }
 }
