@@ -39,6 +39,9 @@ public class Scene
             typeDropdown.onValueChanged.AddListener(createScript.ChangeQuestionType);
             n["duelCollumDropdown"].GetComponent<TMP_Dropdown>().onValueChanged.AddListener(createScript.ChangeDuelCollum);
             n["duelRowDropdown"].GetComponent<TMP_Dropdown>().onValueChanged.AddListener(createScript.ChangeDuelRow);
+            scene.Nest("pickLocationPanel", "pickLocationImage marker");
+            scene.Nest("boardDelete", "boardDeleteTxt");
+            scene.Nest("createUI", "nameInput collumsInput rowsInput");
             scene.Hide("boardPanel standardSettingsPanel questionEditPanel duelPanel categorieNamePanel settingsPanel loadingScreen boardDelete deleteDuelObj pickLocationPanel");
         });
         Engine.Frame();
@@ -59,7 +62,11 @@ public class Scene
                     ["lineupPrefab"] = typeof(TMP_Text), ["markerPrefab"] = typeof(Image), ["playerItemPrefab"] = typeof(Image) },
                     typeof(GameHandler), typeof(PlayerHandler), typeof(BoardHandler), typeof(QuestionHandler), typeof(AudioHandler));
                 foreach (string text in new[] { "name", "punkte", "antwort" }) scene.Child(text, n["playerItemPrefab"].transform).AddComponent<TMP_Text>();
-                n["QuestionHandler"].transform.SetParent(n["questionPanel"].transform);
+                scene.Nest("questionPanel", "host client");
+                scene.Nest("host_AnswerObj", "host_AnswerText");
+                scene.Nest("client_AnswerObj", "client_AnswerTxt");
+                scene.Nest("allShowBtns", "showQuestionTextBtn showAnswerTextBtn showQuestionImageBtn showAnswerImageBtn hideImageBtn showNextLineupBtn showCoordsBtn " +
+                    "questionAudioBtn answerAudioBtn stopAudioBtn customQuestionAudioInput customAnswerAudioInput");
                 n["BoardHandler"].transform.SetParent(n["boardPanel"].transform);
                 var hostImage = (RectTransform)n["host_Image"].transform;
                 hostImage.SetParent(n["host_ImageContainer"].transform);
@@ -73,7 +80,7 @@ public class Scene
                 guessInput.onValueChanged.AddListener(_ => questionHandler.ChangeTextFieldInput());
                 guessInput.onSelect.AddListener(_ => questionHandler.SelectInput(true));
                 guessInput.onDeselect.AddListener(_ => questionHandler.SelectInput(false));
-                scene.Hide((p == 0 ? "client" : "host") + " questionPanel loadingScreen hostLoadingScreen loadingBar correctnessDeciderPanel");
+                scene.Hide((p == 0 ? "client" : "host") + " questionPanel loadingScreen hostLoadingScreen loadingBar correctnessDeciderPanel host_TimerSlider client_TimerSlider");
             }
             NetworkPeer.building = null;
         });
@@ -108,6 +115,11 @@ public class Scene
     private void Hide(string _names)
     {
         foreach (string name in _names.Split(' ')) named[name].SetActive(false);
+    }
+
+    private void Nest(string _parent, string _names)
+    {
+        foreach (string name in _names.Split(' ')) named[name].transform.SetParent(named[_parent].transform);
     }
 
     private void Fill(Component _component, bool _register)

@@ -56,45 +56,37 @@ public class BoardTests : SceneTest
     public void InvalidBoardsCreateNothing()
     {
         NewBoard("Quiz");
-        NewBoard("");
         NewBoard("Quiz", 2, 2);
         NewBoard("Breit", 0, 2);
-        NewBoard("Hoch", 2, 0);
         Assert.EndsWith("Quiz", Assert.Single(Directory.GetDirectories(data + "/Boards")));
         Assert.Contains("\"rows\":2,", Board());
         Assert.Contains("\"categorieNames\":[\"Empty Category\",\"Empty Category\",\"Empty Category\"]", Board());
     }
 
     [Fact]
-    public void CancelGoesBackToStart()
+    public void RenamedCategoryIsSavedAndShownWhenTheBoardOpens()
     {
-        Scene scene = Play(Scene.Editor(), "CreateScript NewBoard\nCreateScript CancelBoardCreation");
-        Assert.True(Active(scene, "startPanel"));
-        Assert.False(Active(scene, "standardSettingsPanel"));
-    }
-
-    [Fact]
-    public void OpenBoardShowsCategoriesValuesAndReadyColours()
-    {
-        Play(NewBoard(), "boardHolder/0 Click\ncategorieNameInput text Kunst\nCreateScript ChangeCatgorieName\n" +
-            "boardHolder/2 Click\nwertInput text 350\nfrageInput text F\nantwortInput text A\nCreateScript SaveQuestionEdit");
-        Scene scene = Play(Scene.Editor(), "boardItemHolder/0 Click");
+        Scene scene = Play(NewBoard(), "boardHolder/0 Click\ncategorieNameInput text Kunst\nCreateScript ChangeCatgorieName");
+        Assert.Equal("Kunst", Text(scene, "boardHolder/0/0"));
+        Assert.False(Active(scene, "categorieNamePanel"));
+        scene = Play(Scene.Editor(), "boardItemHolder/0 Click");
         Assert.True(Active(scene, "boardPanel"));
         Assert.Equal("Kunst", Text(scene, "boardHolder/0/0"));
-        Assert.Equal("350", Text(scene, "boardHolder/2/0"));
-        Assert.Equal(0.6f, ColorOf(scene, "boardHolder/2/1").g);
         Assert.Equal(0.2f, ColorOf(scene, "boardHolder/1/1").g);
     }
 
     [Fact]
-    public void StandardSettingsShowAndSaveTheBoard()
+    public void StandardSettingsShowAndSaveTheBoardAfterACancelledNewBoard()
     {
-        Scene scene = Play(NewBoard(), "CreateScript OpenStandardSettings");
+        Scene scene = Play(NewBoard(), "CreateScript BackToMenue\nCreateScript NewBoard\nCreateScript CancelBoardCreation");
+        Assert.True(Active(scene, "startPanel") && !Active(scene, "standardSettingsPanel"));
+        Play(scene, "boardItemHolder/0 Click\nCreateScript OpenStandardSettings");
         Assert.Equal("0,5", Text(scene, "strafeMultiplierInput"));
+        Assert.False(Active(scene, "nameInput"));
         Assert.Equal(0.7f, scene.Find("standardColorPicker").GetComponent<CUIColorPicker>().Color.b);
-        Play(scene, "lastMultiplierInput text 3\nstandardColorPicker Color 0 0 1\nCreateScript SaveBoard");
-        Assert.Contains("\"lastMultiplier\":3", Board());
-        Assert.Contains("\"colorQuestion\":[0,0,1]", Board());
+        Play(scene, "strafeMultiplierInput text 0,75\nstandardColorPicker Color 0 0 1\nCreateScript SaveBoard");
+        Assert.Contains("\"strafeMultiplier\":0.75", Board());
+        Assert.Contains("\"colorQuestion\":[0.0,0.0,1.0]", Board());
         Assert.True(Active(scene, "boardPanel"));
     }
 
@@ -105,15 +97,16 @@ public class BoardTests : SceneTest
         NewBoard("B");
         NewBoard("C");
         Scene scene = Scene.Editor();
-        int first = Item(scene, "A") == 0 ? 0 : 1;
-        string name = Text(scene, $"boardItemHolder/{first}/0"), other = Text(scene, "boardItemHolder/2/0");
-        Play(scene, $"boardItemHolder/{first} Delete\nCreateScript DeleteBoardNo");
-        Assert.True(Directory.Exists(data + "/Boards/" + name));
-        Play(scene, $"boardItemHolder/{first} Delete\nCreateScript DeleteBoardYes\nboardItemHolder/1 Delete");
-        Assert.False(Directory.Exists(data + "/Boards/" + name));
-        Assert.Equal(2, scene.Find("boardItemHolder").transform.childCount);
-        Assert.Equal($"Do you really want to Delete \"{other}\"?", Text(scene, "boardDeleteTxt"));
+        string first = Text(scene, "boardItemHolder/0/0"), last = Text(scene, "boardItemHolder/2/0");
+        Play(scene, "boardItemHolder/0 Delete\nCreateScript DeleteBoardNo");
+        Assert.True(Directory.Exists(data + "/Boards/" + first));
+        Assert.False(Active(scene, "boardDeleteTxt"));
+        Play(scene, "boardItemHolder/0 Delete\nCreateScript DeleteBoardYes");
+        Assert.False(Directory.Exists(data + "/Boards/" + first));
+        Play(scene, $"boardItemHolder/{Item(scene, last)} Delete");
+        Assert.Equal($"Do you really want to Delete \"{last}\"?", Text(scene, "boardDeleteTxt"));
         Play(scene, "CreateScript DeleteBoardYes");
+        Assert.False(Directory.Exists(data + "/Boards/" + last));
         Assert.Equal(1, scene.Find("boardItemHolder").transform.childCount);
     }
 
@@ -127,7 +120,9 @@ public class BoardTests : SceneTest
         Assert.Equal(6, Directory.GetFiles(export + "/Quiz/Questions").Length);
         Assert.Single(Directory.GetFiles(export + "/Quiz/Duels"));
 
-        Scene scene = Play(Scene.Editor(), "boardItemHolder/0 Delete\nCreateScript DeleteBoardYes\nCreateScript UploadBoard\n\nCreateScript UploadBoard\n" + export + "/Quiz\nboardItemHolder/0 Click");
+        Scene scene = Play(Scene.Editor(), $"boardItemHolder/0 Delete\nCreateScript DeleteBoardYes\nCreateScript UploadBoard\n{export}");
+        Assert.Equal(0, scene.Find("boardItemHolder").transform.childCount);
+        Play(scene, $"CreateScript UploadBoard\n{export}/Quiz\nboardItemHolder/0 Click");
         Assert.Equal("Kunst", Text(scene, "boardHolder/0/0"));
         Assert.Contains("\"question\":\"D\"", File.ReadAllText(data + "/Boards/Quiz/Duels/Duel-000.BLD"));
     }

@@ -31,8 +31,9 @@ public class DuelTests : SceneTest
     [Fact]
     public void DropdownsMoveTheOpenDuel()
     {
-        Scene scene = Play(NewBoard(), "boardHolder/5 Click\nwertInput text 333\nCreateScript SaveQuestionEdit\nCreateScript OpenDuelPanel\nCreateScript AddDuel\nduelCollumDropdown value 1\nduelRowDropdown value 1");
+        Scene scene = Play(NewBoard(), "boardHolder/5 Click\nwertInput text 333\nCreateScript SaveQuestionEdit\nCreateScript OpenDuelPanel\nCreateScript AddDuel\nduelRowDropdown value 1\nduelCollumDropdown value 1");
         Assert.Equal("Empty Category: 333", Text(scene, "duelHolder/1/0"));
+        Assert.Equal(1, scene.Find("duelRowDropdown").GetComponent<TMPro.TMP_Dropdown>().value);
         Play(scene, "CreateScript CloseDuelPanel");
         Assert.Contains("\"collum\":1,\"row\":1", Duel(0));
     }
@@ -68,7 +69,9 @@ public class DuelTests : SceneTest
     public void DuelIsDownloadedAndUploadedAsNewDuel()
     {
         string export = Directory.CreateDirectory(data + "/export").FullName;
-        Scene scene = Play(ThreeDuels(), $"duelHolder/1 Click\nCreateScript DownloadDuel\n{export}\nCreateScript UploadDuel\n{export}/Duel-000.BLD");
+        Scene scene = Play(ThreeDuels(), $"duelHolder/1 Click\nCreateScript DownloadDuel\n{export}\nCreateScript UploadDuel\n{MakeFile("kein.BLD", new byte[] { 65 })}");
+        Assert.False(Active(scene, "loadingScreen"));
+        Play(scene, $"CreateScript UploadDuel\n{export}/Duel-000.BLD");
         Assert.Equal(5, scene.Find("duelHolder").transform.childCount);
         Assert.Equal("A", Text(scene, "duelQuestionInput"));
         Assert.Contains("\"index\":3,\"collum\":0,\"row\":0,\"question\":\"A\",\"phrases\":[\"a\"]", Duel(3));

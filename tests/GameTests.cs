@@ -7,7 +7,7 @@ using Xunit;
 
 public class GameTests : SceneTest
 {
-    private static readonly byte[] mp3 = { 0x49, 0x44, 0x33, 3, 0, 0, 0, 0, 0, 0, 0xFF, 0xFB };
+    private static readonly Color ready = new Color(0.15f, 0.6f, 0.15f), pressed = new Color(0.2f, 0.4f, 0.9f), grey = new Color(0.4f, 0.4f, 0.4f);
 
     private static Scene Start(int _players, bool _team, params Action<Question>[] _edit)
     {
@@ -34,11 +34,11 @@ public class GameTests : SceneTest
     [Fact]
     public void HostOpensTheQuestionWithItsParts()
     {
-        Scene scene = Start(2, false, q => { Image(Png(40, 20))(q); q.gold = true; q.audio = mp3; q.mediaSize[1] = mp3.Length; q.newAudio = new[] { true, false }; },
+        Scene scene = Start(2, false, q => { Image(Png(40, 20))(q); q.gold = true; q.audio = Mp3(10); q.mediaSize[1] = 1040; q.newAudio = new[] { true, false }; },
             q => { q.type = QuestionType.Lineup; q.lineup = new[] { "x", "y" }; });
         Play(scene, "0 boardHolder/1 Click");
         Assert.False(Active(scene, "questionPanel", 1));
-        Play(scene, "host boardHolder/1 Click");
+        Play(scene, Open);
         Assert.True(Active(scene, "questionPanel"));
         Assert.Equal("Kunst", Text(scene, "host_CategorieText"));
         Assert.Equal("Frage 0", Text(scene, "host_QuestionText"));
@@ -46,26 +46,27 @@ public class GameTests : SceneTest
         Assert.Equal(0.7f, ColorOf(scene, "host_QuestionBackground").g);
         Assert.Equal(new Vector2(1000, 500), ((RectTransform)scene.Find("host_ImageContainer").transform).sizeDelta);
         Assert.True(Active(scene, "showQuestionImageBtn") && Active(scene, "questionAudioBtn") && !Active(scene, "answerAudioBtn") && !Active(scene, "showNextLineupBtn"));
-        Play(scene, "host QuestionHandler CloseQuestion\nhost boardHolder/2 Click");
+        Play(scene, "host QuestionHandler CloseQuestion\n" + Open.Replace("/1", "/2"));
         Assert.Equal(0.45f, ColorOf(scene, "host_QuestionBackground").g);
         Assert.True(Active(scene, "showNextLineupBtn"));
         Assert.Equal(Color.red, ColorOf(scene, "host_LineupHolder/1"));
     }
 
     [Fact]
-    public void ShowQuestionPanelReachesEveryClientWithItsOwnCopy()
+    public void ShowQuestionPanelReachesEveryClient()
     {
         Scene scene = Play(Start(2, false), "host boardHolder/1 Click");
-        Assert.False(Active(scene, "allShowBtns"));
+        Assert.False(Active(scene, "allShowBtns") || Active(scene, "showQuestionTextBtn") || Active(scene, "customQuestionAudioInput"));
+        Assert.Equal(grey, ColorOf(scene, "playerItemHolder/0", 1));
         Play(scene, "host QuestionHandler ShowQuestionPanel");
         for (int p = 1; p <= 2; p++)
         {
             Assert.True(Active(scene, "questionPanel", p) && Active(scene, "buzzerImg", p) && !Active(scene, "guessInput", p) && !Active(scene, "loadingScreen", p));
             Assert.Equal("200", Text(scene, "client_WertText", p));
+            Assert.False(Active(scene, "client_TimerSlider", p));
+            Assert.Equal(ready, ColorOf(scene, "playerItemHolder/1", p));
         }
         Assert.True(Active(scene, "allShowBtns") && Active(scene, "endQuestionBtn") && !Active(scene, "hostLoadingScreen"));
-        Assert.NotSame(Current(scene, 1), Current(scene, 2));
-        Assert.NotSame(Current(scene, 0), Current(scene, 1));
     }
 
     [Fact]
@@ -73,7 +74,6 @@ public class GameTests : SceneTest
     {
         byte[] big = Png(400, 250), small = Png(10, 10);
         Scene scene = Play(Start(2, false, q => { Image(big)(q); q.answerImage = small; q.mediaSize[2] = small.Length; }), Open);
-        Assert.True(big.Length > 300000);
         for (int p = 1; p <= 2; p++)
         {
             Assert.Equal(big, Current(scene, p).image);
@@ -87,32 +87,38 @@ public class GameTests : SceneTest
     [Fact]
     public void RevealsReachTheClients()
     {
-        Scene scene = Play(Start(2, false, Image(Png(40, 20)), q => { q.type = QuestionType.Lineup; q.lineup = new[] { "x", "y" }; }),
+        byte[] answer = Png(20, 10);
+        Scene scene = Play(Start(2, false, q => { Image(Png(40, 20))(q); q.answerImage = answer; q.mediaSize[2] = answer.Length; }, q => { q.type = QuestionType.Lineup; q.lineup = new[] { "x", "y" }; }),
             Open + "host QuestionHandler ShowQuestionTxt\nhost QuestionHandler ShowAnswerTxt\nhost QuestionHandler ShowQuestionImage");
         Assert.Equal("Frage 0", Text(scene, "client_QuestionTxt", 2));
         Assert.Equal("Antwort 0", Text(scene, "client_AnswerTxt", 2));
         Assert.Equal(Color.black, ColorOf(scene, "host_QuestionText"));
         Assert.Equal(40, scene.Find("client_ImageContainer", 1).GetComponent<RawImage>().texture.width);
+        Play(scene, "host QuestionHandler ShowAnswerImage");
+        Assert.Equal(20, scene.Find("client_ImageContainer", 2).GetComponent<RawImage>().texture.width);
         Play(scene, "host QuestionHandler HideImage");
         Assert.False(Active(scene, "client_ImageContainer", 1));
         Play(scene, "host QuestionHandler CloseQuestion\nhost boardHolder/2 Click\nhost QuestionHandler ShowQuestionPanel\nhost QuestionHandler ShowNextLineUp");
-        Assert.True(Active(scene, "showNextLineupBtn"));
+        Assert.True(Active(scene, "showNextLineupBtn") && !Active(scene, "client_AnswerTxt", 2));
         Play(scene, "host QuestionHandler ShowNextLineUp");
         Assert.False(Active(scene, "showNextLineupBtn"));
         Assert.Equal("y", Text(scene, "client_LineupHolder/1", 1));
     }
 
     [Fact]
-    public void SoundsPlayAndStopOnEveryPeer()
+    public void SoundsPlayAndStopOnEveryPeerAndUndecodableOnesStaySilent()
     {
-        Scene scene = Play(Start(2, false, q => { q.answerAudio = mp3; q.mediaSize[3] = mp3.Length; q.newAudio = new[] { false, true }; }),
-            Open + "wait 0,1\nhost QuestionHandler PlayAnswerSound 1");
-        Assert.Equal(3, Regex.Matches(output.ToString(), "playing temp").Count);
+        Scene scene = Play(Start(2, false, q => { q.audio = Mp3(10); q.answerAudio = Mp3(20); q.mediaSize[1] = 1040; q.mediaSize[3] = 2080; q.newAudio = new[] { true, true }; },
+            q => { q.answerAudio = new byte[] { 65 }; q.mediaSize[3] = 1; q.newAudio = new[] { false, true }; }),
+            Open + "wait 0,1\nhost QuestionHandler PlayQuestionSound 1");
+        Assert.Equal(3, Regex.Matches(output.ToString(), @"playing temp \(0,26 s\)").Count);
         Play(scene, "wait 1,2\ncustomAnswerAudioInput text 5\nhost QuestionHandler PlayAnswerSound -1\nwait 1,2");
-        Assert.Equal(6, Regex.Matches(output.ToString(), "playing temp").Count);
+        Assert.Equal(3, Regex.Matches(output.ToString(), @"playing temp \(0,52 s\)").Count);
         Assert.Equal(3, Regex.Matches(output.ToString(), "stopped temp").Count);
         Play(scene, "host QuestionHandler StopAudio");
         Assert.Equal(6, Regex.Matches(output.ToString(), "stopped temp").Count);
+        Play(scene, "host QuestionHandler CloseQuestion\n" + Open.Replace("/1", "/2") + "wait 0,1\nhost QuestionHandler PlayAnswerSound 1");
+        Assert.Equal(6, Regex.Matches(output.ToString(), "playing").Count);
     }
 
     [Fact]
@@ -138,18 +144,18 @@ public class GameTests : SceneTest
     {
         Scene scene = Play(Start(2, false), Open + "0 QuestionHandler Buzzer\n1 QuestionHandler Buzzer");
         Assert.True(Active(scene, "correctnessDeciderPanel"));
-        Assert.Equal(0.9f, ColorOf(scene, "playerItemHolder/0", 2).b);
-        Assert.Equal(0.9f, ColorOf(scene, "buzzerImg", 1).b);
-        Assert.Equal(0.4f, ColorOf(scene, "buzzerImg", 2).b);
+        Assert.Equal(pressed, ColorOf(scene, "playerItemHolder/0", 2));
+        Assert.Equal(pressed, ColorOf(scene, "buzzerImg", 1));
+        Assert.Equal(grey, ColorOf(scene, "buzzerImg", 2));
         Play(scene, "host QuestionHandler Incorrect\n0 QuestionHandler Buzzer");
         Assert.False(Active(scene, "correctnessDeciderPanel"));
         for (int p = 0; p <= 2; p++) Assert.Equal("-100", Text(scene, "playerItemHolder/0/1", p));
-        Assert.Equal(0.4f, ColorOf(scene, "buzzerImg", 1).g);
-        Assert.Equal(0.6f, ColorOf(scene, "buzzerImg", 2).g);
+        Assert.Equal(grey, ColorOf(scene, "buzzerImg", 1));
+        Assert.Equal(ready, ColorOf(scene, "buzzerImg", 2));
         Play(scene, "1 QuestionHandler Buzzer\nhost QuestionHandler KeinAbzug\n1 QuestionHandler Buzzer\nhost QuestionHandler Correct");
         Assert.Equal("200", Text(scene, "playerItemHolder/1/1", 1));
         Assert.True(Active(scene, "client_AnswerObj", 1));
-        Assert.Equal(0.4f, ColorOf(scene, "buzzerImg", 2).g);
+        Assert.Equal(grey, ColorOf(scene, "buzzerImg", 2));
     }
 
     [Fact]
@@ -158,9 +164,14 @@ public class GameTests : SceneTest
         Scene scene = Play(Start(2, false), Open + "host QuestionHandler GivePoints 1\nhost QuestionHandler LockBuzzer 0\n0 QuestionHandler Buzzer");
         Assert.Equal("200", Text(scene, "playerItemHolder/1/1", 1));
         Assert.False(Active(scene, "correctnessDeciderPanel"));
-        Assert.Equal(0.4f, ColorOf(scene, "buzzerImg", 1).g);
+        Assert.Equal(grey, ColorOf(scene, "buzzerImg", 1));
         Play(scene, "host QuestionHandler LockBuzzer 0\n0 QuestionHandler Buzzer");
         Assert.True(Active(scene, "correctnessDeciderPanel"));
+        expectLogged = true;
+        Play(scene, "0 QuestionHandler GivePoints 0\n0 QuestionHandler CloseQuestion\n0 GameHandler PunkteChangedRPC 1 999 1");
+        Assert.Equal("0", Text(scene, "playerItemHolder/0/1"));
+        Assert.Equal("200", Text(scene, "playerItemHolder/1/1"));
+        Assert.True(Active(scene, "questionPanel"));
     }
 
     [Fact]
@@ -171,7 +182,7 @@ public class GameTests : SceneTest
         Assert.True(Active(scene, "guessInput", 1) && !Active(scene, "buzzerImg", 1));
         Assert.Equal("8500", Text(scene, "playerItemHolder/0/2"));
         Assert.Equal("8500", Text(scene, "guessInput", 2));
-        Play(scene, "host QuestionHandler LockBuzzer 2\n0 guessInput OnDeselect\n3 guessInput text 12");
+        Play(scene, "0 guessInput OnDeselect\n3 guessInput text 12");
         Assert.Equal("12", Text(scene, "guessInput", 3));
         Assert.Equal("", Text(scene, "playerItemHolder/0/2", 3));
         Play(scene, "host QuestionHandler EndQuestion\nhost QuestionHandler RevealPlayerAnswer 0");

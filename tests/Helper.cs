@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -15,6 +16,7 @@ public abstract class SceneTest : IDisposable
 {
     protected readonly string data = Directory.CreateTempSubdirectory("quiz").FullName;
     protected readonly StringWriter output = new StringWriter();
+    protected bool expectLogged;
 
     protected SceneTest()
     {
@@ -23,7 +25,11 @@ public abstract class SceneTest : IDisposable
         Console.SetOut(output);
     }
 
-    public void Dispose() => Directory.Delete(data, true);
+    public void Dispose()
+    {
+        Directory.Delete(data, true);
+        Assert.False(!expectLogged && Regex.IsMatch(output.ToString(), "^(Exception|Error): ", RegexOptions.Multiline), output.ToString());
+    }
 
     protected static Scene Play(Scene _scene, string _lines)
     {
@@ -51,7 +57,7 @@ public abstract class SceneTest : IDisposable
 
     protected static Color ColorOf(Scene _scene, string _path, int _peer = 0) => _scene.Find(_path, _peer).GetComponent<Graphic>().color;
 
-    protected static bool Active(Scene _scene, string _path, int _peer = 0) => _scene.Find(_path, _peer).activeSelf;
+    protected static bool Active(Scene _scene, string _path, int _peer = 0) => _scene.Find(_path, _peer).activeInHierarchy;
 
     protected string Board(string _name = "Quiz") => File.ReadAllText($"{data}/Boards/{_name}/Board.BLB");
 
@@ -81,6 +87,8 @@ public abstract class SceneTest : IDisposable
         Chunk("IEND", new byte[0]);
         return png.ToArray();
     }
+
+    protected static byte[] Mp3(int _frames) => Enumerable.Repeat(new byte[] { 0xFF, 0xFB, 0x10, 0xC0 }.Concat(new byte[100]), _frames).SelectMany(f => f).ToArray();
 
     protected string MakeFile(string _name, byte[] _bytes)
     {

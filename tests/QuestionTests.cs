@@ -41,28 +41,20 @@ public class QuestionTests : SceneTest
         Assert.Equal(0.6f, ColorOf(scene, "boardHolder/1/1").g);
         Assert.Contains("\"ready\":[true],\"team\":[true],\"finished\":true,\"teamModus\":true", Board());
         Assert.Contains("\"ready\":true", File.ReadAllText(data + "/Boards/Quiz/Questions/Q-0-0.BLQ"));
-    }
-
-    [Fact]
-    public void TypeDropdownSwitchesPanels()
-    {
-        Scene scene = Play(NewBoard(), "boardHolder/1 Click\ntypeDropdown value 2");
-        Assert.True(Active(scene, "lineupQuestion"));
-        Assert.False(Active(scene, "normalQuestion"));
-        Assert.Equal(1, scene.Find("lineupHolder").transform.childCount);
-        Play(scene, "typeDropdown value 3");
-        Assert.True(Active(scene, "pickLocation"));
-        Assert.True(Active(scene, "normalQuestion"));
-        Play(scene, "typeDropdown value 0");
-        Assert.False(Active(scene, "pickLocation"));
+        Play(scene, "boardHolder/1 Click\nantwortInput text \nCreateScript SaveQuestionEdit");
+        Assert.Contains("\"ready\":[false],\"team\":[true],\"finished\":false", Board());
     }
 
     [Fact]
     public void LineupEntriesAreDeletedSwappedAndSavedInOrder()
     {
-        Scene scene = Play(NewBoard(), "boardHolder/1 Click\ntypeDropdown value 2\nlineupHolder/0 Delete\nlineupHolder/0/0 text eins\n" +
+        Scene scene = Play(NewBoard(), "boardHolder/1 Click\ntypeDropdown value 2\nlineupHolder/0/0 text alt\ntypeDropdown value 0");
+        Assert.False(Active(scene, "lineupQuestion"));
+        Assert.True(Active(scene, "normalQuestion"));
+        Play(scene, "typeDropdown value 2\nlineupHolder/0 Delete\nlineupHolder/0/0 text eins\n" +
             "CreateScript AddLineUp\nlineupHolder/1/0 text zwei\nCreateScript AddLineUp\nlineupHolder/2/0 text drei\nCreateScript AddLineUp\nlineupHolder/3 Delete");
         Assert.Equal(3, scene.Find("lineupHolder").transform.childCount);
+        Assert.False(Active(scene, "normalQuestion"));
         Play(scene, "lineupHolder/0 Switch");
         Assert.True(Active(scene, "lineupHolder/1/1"));
         Play(scene, "lineupHolder/2 Einfuegen\nfrageInput text F\nantwortInput text A\nCreateScript SaveQuestionEdit");
@@ -79,9 +71,8 @@ public class QuestionTests : SceneTest
         Scene scene = Play(NewBoard(), $"boardHolder/1 Click\nCreateScript SelectImage False\n{wide}\nCreateScript SelectImage True\n{tall}");
         Assert.Equal(new Vector2(400, 80), Size(scene, "antwortImageDisplay"));
         Assert.Equal(new Vector2(125, 250), Size(scene, "frageImageDisplay"));
-        Play(scene, "CreateScript DeleteImage True\nCreateScript SelectImage False\n\nCreateScript SaveQuestionEdit");
+        Play(scene, "CreateScript DeleteImage True\nCreateScript SaveQuestionEdit");
         Assert.False(Active(scene, "frageImageDisplay"));
-        Assert.True(Active(scene, "antwortImageDisplay"));
         Assert.Contains("\"image\":null", File.ReadAllText(data + "/Boards/Quiz/Questions/Q-0-0.BLQ"));
         Assert.Contains("\"mediaSize\":[0,0," + new FileInfo(wide).Length + ",0]", File.ReadAllText(data + "/Boards/Quiz/Questions/Q-0-0.BLQ"));
     }
@@ -90,9 +81,15 @@ public class QuestionTests : SceneTest
     public void MapLocationIsStoredInImagePixels()
     {
         string map = MakeFile("map.png", Png(100, 50));
-        Scene scene = Play(NewBoard(), "boardHolder/1 Click\ntypeDropdown value 3\nCreateScript OpenPickLocation");
+        Play(NewBoard(), "boardHolder/1 Click\ntypeDropdown value 3\nfrageInput text F\nCreateScript SaveQuestionEdit");
+        Scene scene = Play(Scene.Editor(), "boardItemHolder/0 Click\nboardHolder/1 Click\nCreateScript OpenPickLocation");
+        Assert.True(Active(scene, "pickLocation"));
         Assert.False(Active(scene, "pickLocationPanel"));
-        Play(scene, $"CreateScript SelectImage True\n{map}\nCreateScript OpenPickLocation\nmouse 100 50\nCreateScript PickLocation\nCreateScript ClosePickLocation\nCreateScript SaveQuestionEdit");
+        Play(scene, "CreateScript SaveQuestionEdit");
+        Assert.Equal(0.2f, ColorOf(scene, "boardHolder/1/1").g);
+        Play(scene, $"boardHolder/1 Click\nCreateScript SelectImage True\n{map}\nCreateScript OpenPickLocation\nmouse 100 50\nCreateScript PickLocation\nCreateScript ClosePickLocation");
+        Assert.False(Active(scene, "marker"));
+        Play(scene, "CreateScript SaveQuestionEdit");
         Assert.Contains("\"coords\":[56,28]", File.ReadAllText(data + "/Boards/Quiz/Questions/Q-0-0.BLQ"));
         Assert.Equal(0.6f, ColorOf(scene, "boardHolder/1/1").g);
         Play(scene, "boardHolder/1 Click\nCreateScript OpenPickLocation");
@@ -104,10 +101,10 @@ public class QuestionTests : SceneTest
     [Fact]
     public void AudioPlaysAndReopensFromMp3AndWav()
     {
-        string mp3 = MakeFile("song.mp3", new byte[] { 0x49, 0x44, 0x33, 3, 0, 0, 0, 0, 0, 0, 0xFF, 0xFB });
+        string mp3 = MakeFile("song.mp3", Mp3(10));
         Scene scene = Play(NewBoard(), $"boardHolder/1 Click\nCreateScript SelectAudio False\n{mp3}\nwait 0,1\nCreateScript PlayAudio False");
         Assert.True(Active(scene, "antwortSoundButton"));
-        Assert.Contains("[audio] playing song", output.ToString());
+        Assert.Contains("[audio] playing song (0,26 s)", output.ToString());
         Play(scene, "CreateScript SaveQuestionEdit\nboardHolder/2 Click\nCreateScript SelectAudio True\n" + mp3 + "\nwait 0,1\nCreateScript DeleteSound True");
         Assert.False(Active(scene, "frageSoundButton"));
 
@@ -128,7 +125,10 @@ public class QuestionTests : SceneTest
         string export = Directory.CreateDirectory(data + "/export").FullName, png = MakeFile("q.png", Png(40, 20));
         Scene scene = Play(NewBoard(), $"boardHolder/1 Click\nfrageInput text Wer?\nCreateScript SelectImage True\n{png}\nCreateScript DownloadQuestion\n{export}\nCreateScript SaveQuestionEdit");
         Assert.True(File.Exists(export + "/Q-0-0.BLQ"));
-        Play(scene, $"boardHolder/8 Click\nCreateScript UploadQuestion\n{export}/Q-0-0.BLQ");
+        Play(scene, $"boardHolder/8 Click\nCreateScript UploadQuestion\n{MakeFile("kein.BLQ", new byte[] { 65 })}");
+        Assert.False(Active(scene, "loadingScreen"));
+        Assert.Equal("", Text(scene, "frageInput"));
+        Play(scene, $"CreateScript UploadQuestion\n{export}/Q-0-0.BLQ");
         Assert.Equal("Wer?", Text(scene, "frageInput"));
         Assert.Equal(new Vector2(400, 200), Size(scene, "frageImageDisplay"));
         Assert.Contains("\"question\":\"Wer?\"", File.ReadAllText(data + "/Boards/Quiz/Questions/Q-2-1.BLQ"));

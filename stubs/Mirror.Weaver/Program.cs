@@ -1,11 +1,13 @@
 // Replacement for Mirror's weaver, run by the build on Assembly-CSharp right after it compiles: each
 // [Command] and [ClientRpc] method's body moves into UserCode_<name>, and the method itself sends the
-// call over the network (NetworkBehaviour.SendCommand / SendRPC). A woven assembly is left as it is.
+// call over the network (NetworkBehaviour.SendCommand / SendRPC); each [Server] and [Client] method first asks
+// NetworkBehaviour.Guard and returns when its peer has not that role. A woven assembly is left as it is.
 using System;
 using System.IO;
 using System.Linq;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Mono.Cecil.Rocks;
 
 public static class Program
 {
@@ -25,6 +27,13 @@ public static class Program
         {
             foreach (MethodDefinition method in type.Methods.ToArray())
             {
+                bool? server = method.CustomAttributes.Any(a => a.AttributeType.FullName == "Mirror.ServerAttribute") ? true
+                    : method.CustomAttributes.Any(a => a.AttributeType.FullName == "Mirror.ClientAttribute") ? false : null;
+                if (server != null && !method.Body.Instructions.Any(i => i.Operand is MethodReference r && r.Name == "Guard" && r.DeclaringType.FullName == behaviour.FullName))
+                {
+                    AddGuard(module, behaviour, method, server.Value);
+                    woven++;
+                }
                 string send = method.CustomAttributes.Any(a => a.AttributeType.FullName == "Mirror.CommandAttribute") ? "SendCommand"
                     : method.CustomAttributes.Any(a => a.AttributeType.FullName == "Mirror.ClientRpcAttribute") ? "SendRPC" : null;
                 if (send == null || type.Methods.Any(m => m.Name == "UserCode_" + method.Name)) { continue; }
@@ -35,6 +44,30 @@ public static class Program
         if (woven > 0) { assembly.Write(new WriterParameters { WriteSymbols = symbols }); }
         Console.WriteLine($"Mirror.Weaver: {woven} methods woven in {Path.GetFileName(path)}");
         return 0;
+    }
+
+    private static void AddGuard(ModuleDefinition _module, TypeReference _behaviour, MethodDefinition _method, bool _server)
+    {
+        var guardRef = new MethodReference("Guard", _module.TypeSystem.Boolean, _behaviour) { HasThis = true };
+        guardRef.Parameters.Add(new ParameterDefinition(_module.TypeSystem.Boolean));
+        guardRef.Parameters.Add(new ParameterDefinition(_module.TypeSystem.String));
+
+        _method.Body.SimplifyMacros();
+        ILProcessor il = _method.Body.GetILProcessor();
+        Instruction first = _method.Body.Instructions[0];
+        var guard = new[] { il.Create(OpCodes.Ldarg_0), il.Create(_server ? OpCodes.Ldc_I4_1 : OpCodes.Ldc_I4_0), il.Create(OpCodes.Ldstr, _method.FullName),
+            il.Create(OpCodes.Call, guardRef), il.Create(OpCodes.Brtrue, first) };
+        foreach (Instruction i in guard) il.InsertBefore(first, i);
+        if (_method.ReturnType.FullName != _module.TypeSystem.Void.FullName)
+        {
+            var result = new VariableDefinition(_method.ReturnType);
+            _method.Body.Variables.Add(result);
+            il.InsertBefore(first, il.Create(OpCodes.Ldloca, result));
+            il.InsertBefore(first, il.Create(OpCodes.Initobj, _method.ReturnType));
+            il.InsertBefore(first, il.Create(OpCodes.Ldloc, result));
+        }
+        il.InsertBefore(first, il.Create(OpCodes.Ret));
+        _method.Body.OptimizeMacros();
     }
 
     private static void Weave(ModuleDefinition _module, TypeReference _behaviour, TypeDefinition _type, MethodDefinition _method, string _send)

@@ -1,6 +1,7 @@
 // Working replacement for Mirror (networking) inside one process: the attributes, NetworkBehaviour, and a
 // network of one host peer (server and its own client) and any number of client peers. The weaver
-// (stubs/Mirror.Weaver) makes each [Command] and [ClientRpc] method send its call through Send.
+// (stubs/Mirror.Weaver) makes each [Command] and [ClientRpc] method send its call through Send, and guards
+// each [Server] and [Client] method with Guard.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -68,8 +69,20 @@ namespace Mirror
 
         protected void SendCommand(string _method, object[] _args) => NetworkPeer.host.Deliver(GetType(), _method, _args);
 
+        protected bool Guard(bool _server, string _method)
+        {
+            if (_server ? isServer : isClient) { return true; }
+            Debug.LogWarning($"[{(_server ? "Server" : "Client")}] function '{_method}' called when {(_server ? "server" : "client")} was not active");
+            return false;
+        }
+
         protected void SendRPC(string _method, object[] _args)
         {
+            if (!isServer)
+            {
+                Debug.LogError($"RPC Function {GetType().Name}.{_method} called without an active server.");
+                return;
+            }
             NetworkPeer.host.Deliver(GetType(), _method, _args);
             foreach (var client in NetworkPeer.clients.ToArray()) client.Deliver(GetType(), _method, _args);
         }

@@ -1,12 +1,11 @@
 // Stand-in for the Unity engine (UnityEngine): objects, components, transforms, the frame loop with
-// coroutines, math types, textures, audio and JSON. Only the members this project calls.
+// coroutines, math types, textures and audio. Only the members this project calls.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text.Json;
 
 namespace UnityEngine
 {
@@ -40,6 +39,7 @@ namespace UnityEngine
     {
         internal List<Component> components = new List<Component>();
         public bool activeSelf { get; private set; } = true;
+        public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public GameObject(string _name)
         {
@@ -157,6 +157,11 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(IEnumerator _routine)
         {
+            if (!gameObject.activeInHierarchy)
+            {
+                Debug.LogError($"Coroutine couldn't be started because the game object '{gameObject.name}' is inactive!");
+                return null;
+            }
             var c = new Coroutine { routine = _routine };
             coroutines.Add(c);
             c.Step();
@@ -166,7 +171,7 @@ namespace UnityEngine
 
         public void StopCoroutine(Coroutine _routine)
         {
-            if (_routine == null) { return; }
+            if (_routine == null) { throw new NullReferenceException("routine is null"); }
             _routine.done = true;
             coroutines.Remove(_routine);
         }
@@ -286,6 +291,8 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object _message) => Console.WriteLine(_message);
+        public static void LogWarning(object _message) => Console.WriteLine("Warning: " + _message);
+        public static void LogError(object _message) => Console.WriteLine("Error: " + _message);
         public static void LogException(Exception _e) => Console.WriteLine("Exception: " + _e);
     }
 
@@ -293,13 +300,6 @@ namespace UnityEngine
     {
         public static string persistentDataPath => Environment.GetEnvironmentVariable("QUIZ_DATA_PATH")
             ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".buzzerquiz");
-    }
-
-    public static class JsonUtility
-    {
-        private static readonly JsonSerializerOptions options = new JsonSerializerOptions { IncludeFields = true };
-        public static string ToJson(object _obj) => JsonSerializer.Serialize(_obj, _obj.GetType(), options);
-        public static T FromJson<T>(string _json) => JsonSerializer.Deserialize<T>(_json, options);
     }
 
     public static class Mathf
@@ -403,7 +403,7 @@ namespace UnityEngine
         {
             if (clip == null) { return; }
             isPlaying = true;
-            Debug.Log($"[audio] playing {clip.name}");
+            Debug.Log($"[audio] playing {clip.name} ({clip.length:0.##} s)");
         }
 
         public void Stop()
@@ -412,7 +412,7 @@ namespace UnityEngine
             isPlaying = false;
         }
 
-        public void PlayOneShot(AudioClip _clip) => Debug.Log($"[audio] playing once {_clip.name}");
+        public void PlayOneShot(AudioClip _clip) => Debug.Log($"[audio] playing once {_clip.name} ({_clip.length:0.##} s)");
         public override string Describe() => isPlaying ? $"playing {clip.name}" : null;
     }
 }
@@ -466,19 +466,30 @@ namespace UnityEngine.Networking
         internal string url;
         internal AudioClip clip;
 
-        // Reads a local file into a clip; the samples are not decoded.
+        // Decodes a local mp3 file into a clip (NLayer).
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             string path = url.StartsWith("file://") ? url.Substring(7) : url;
-            if (File.Exists(path))
-            {
-                clip = new AudioClip { name = Path.GetFileNameWithoutExtension(path), data = new float[0] };
-                result = Result.Success;
-            }
-            else
+            if (!File.Exists(path))
             {
                 result = Result.ConnectionError;
                 error = "Cannot connect to destination host: " + path;
+                return new UnityWebRequestAsyncOperation { isDone = true };
+            }
+            try
+            {
+                using var mp3 = new NLayer.MpegFile(path);
+                var samples = new List<float>();
+                float[] buffer = new float[4096];
+                for (int n; (n = mp3.ReadSamples(buffer, 0, buffer.Length)) > 0;) samples.AddRange(buffer.Take(n));
+                clip = AudioClip.Create(Path.GetFileNameWithoutExtension(path), samples.Count / mp3.Channels, mp3.Channels, mp3.SampleRate, false);
+                clip.SetData(samples.ToArray(), 0);
+                result = Result.Success;
+            }
+            catch (InvalidDataException e)
+            {
+                result = Result.DataProcessingError;
+                error = "Error while decoding audio: " + e.Message;
             }
             return new UnityWebRequestAsyncOperation { isDone = true };
         }

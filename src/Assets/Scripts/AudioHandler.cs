@@ -14,7 +14,10 @@ public class AudioHandler : MonoBehaviour
 
     public void Stop()
     {
-        StopCoroutine(stopTimer);
+        if (stopTimer != null)
+        {
+            StopCoroutine(stopTimer);
+        }
         audioSource.Stop();
     }
 
@@ -50,9 +53,10 @@ public class AudioHandler : MonoBehaviour
         {
             yield return uwr.SendWebRequest();
 
-            if (uwr.result == UnityWebRequest.Result.ConnectionError || uwr.result == UnityWebRequest.Result.ProtocolError)
+            if (uwr.result != UnityWebRequest.Result.Success)
             {
                 Debug.Log(uwr.error);
+                tempClip = null;
             }
             else
             {

@@ -27,6 +27,7 @@ public class PlayerHandler : MonoBehaviour
         }
 
         ResetForNewQuestion(QuestionType.Buzzer);
+        DeactivateBuzzer();
     }
 
     public int GetAnzahlItems()
@@ -46,7 +47,6 @@ public class PlayerHandler : MonoBehaviour
         {
             antwortTexts[i].text = "";
             antwortTexts[i].gameObject.SetActive(_type == QuestionType.Guess || _type == QuestionType.Map);
-            buzzerImgs[i].color = gameHandler.GetBuzzerDeactiveColor();
         }
     }
 

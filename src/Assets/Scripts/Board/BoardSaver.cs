@@ -1,4 +1,5 @@
 using System.IO;
+using Newtonsoft.Json;
 using UnityEngine;
 
 public static class BoardSaver {
@@ -17,7 +18,7 @@ public static class BoardSaver {
     public static void SaveBoardToPath(BoardData _board, string _path) {
         Directory.CreateDirectory(_path + "/Questions");
         Directory.CreateDirectory(_path + "/Duels");
-        File.WriteAllText(_path + "/Board.BLB", JsonUtility.ToJson(_board));
+        File.WriteAllText(_path + "/Board.BLB", JsonConvert.SerializeObject(_board));
     }
 
     public static Question LoadQuestion(string _name) {
@@ -30,7 +31,7 @@ public static class BoardSaver {
 
     public static void SaveQuestionToPath(Question _question, string _path) {
         Directory.CreateDirectory(_path);
-        File.WriteAllText(_path + $"/Q-{_question.categorie}-{_question.index}.BLQ", JsonUtility.ToJson(_question));
+        File.WriteAllText(_path + $"/Q-{_question.categorie}-{_question.index}.BLQ", JsonConvert.SerializeObject(_question));
     }
 
     public static Question LoadQuestionFromPath(string _path) {
@@ -47,7 +48,7 @@ public static class BoardSaver {
 
     public static void SaveDuelToPath(Duel _duel, string _path) {
         Directory.CreateDirectory(_path);
-        File.WriteAllText(_path + $"/Duel-{_duel.index:000}.BLD", JsonUtility.ToJson(_duel));
+        File.WriteAllText(_path + $"/Duel-{_duel.index:000}.BLD", JsonConvert.SerializeObject(_duel));
     }
 
     public static Duel LoadDuelFromPath(string _path) {
@@ -56,7 +57,7 @@ public static class BoardSaver {
 
     private static T Load<T>(string _path) where T : class {
         try {
-            return JsonUtility.FromJson<T>(File.ReadAllText(_path));
+            return JsonConvert.DeserializeObject<T>(File.ReadAllText(_path));
         } catch { return null; }
     }
 }

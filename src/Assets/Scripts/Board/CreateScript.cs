@@ -460,6 +460,7 @@ public class CreateScript : MonoBehaviour, IClick
     }
 
     public void CancelBoardCreation() {
+        newBoard = false;
         standardSettingsPanel.SetActive(false);
         startPanel.SetActive(true);
     }
@@ -588,6 +589,7 @@ public class CreateScript : MonoBehaviour, IClick
             )
         ) {
             board.ready[currCollum * board.rows + currRow] = false;
+            board.finished = false;
             boardButtonScripts[currCollum][currRow].SetColor(red);
         }
         else 
@@ -665,7 +667,7 @@ public class CreateScript : MonoBehaviour, IClick
         loadingScreen.SetActive(true);
 
         Question _question = BoardSaver.LoadQuestionFromPath(_path);
-        if(_question == null) { return; }
+        if(_question == null) { loadingScreen.SetActive(false); return; }
         _question.categorie = currCollum;
         _question.index = currRow;
 
@@ -701,6 +703,7 @@ public class CreateScript : MonoBehaviour, IClick
             for(int i = 0; i < lineupItems.Count; i++) {
                 Destroy(lineupItems[i].gameObject);
             }
+            lineupItems = new List<LineUpItemScript>();
             AddLineUp();
 
             normalQuestion.SetActive(false);
@@ -1050,7 +1053,7 @@ public class CreateScript : MonoBehaviour, IClick
         loadingScreen.SetActive(true);
         
         Duel _duel = BoardSaver.LoadDuelFromPath(_path);
-        if(_duel == null) { return; }
+        if(_duel == null) { loadingScreen.SetActive(false); return; }
 
         DuelItemScript _itemIns = Instantiate(duelPrefab, duelHolder).GetComponent<DuelItemScript>();
         _duel.index = duelHolder.childCount - 2;
@@ -1149,6 +1152,7 @@ public class CreateScript : MonoBehaviour, IClick
             _allOptions.Add(new TMP_Dropdown.OptionData(questions[_collum][i].wert.ToString()));
         }
         duelRowDropdown.AddOptions(_allOptions);
+        duelRowDropdown.value = currDuel.row;
 
         currDuel.collum = _collum;
 
