@@ -35,7 +35,7 @@ public class GameTests : SceneTest
     public void HostOpensTheQuestionWithItsParts()
     {
         Scene scene = Start(2, false, q => { Image(Png(40, 20))(q); q.gold = true; q.audio = Mp3(10); q.mediaSize[1] = 1040; q.newAudio = new[] { true, false }; },
-            q => { q.type = QuestionType.Lineup; q.lineup = new[] { "x", "y" }; });
+            q => { q.type = QuestionType.Lineup; q.lineup = new[] { "x", "y" }; q.answer = null; });
         Play(scene, "0 boardHolder/1 Click");
         Assert.False(Active(scene, "questionPanel", 1));
         Play(scene, Open);
@@ -48,7 +48,7 @@ public class GameTests : SceneTest
         Assert.True(Active(scene, "showQuestionImageBtn") && Active(scene, "questionAudioBtn") && !Active(scene, "answerAudioBtn") && !Active(scene, "showNextLineupBtn"));
         Play(scene, "host QuestionHandler CloseQuestion\n" + Open.Replace("/1", "/2"));
         Assert.Equal(0.45f, ColorOf(scene, "host_QuestionBackground").g);
-        Assert.True(Active(scene, "showNextLineupBtn"));
+        Assert.True(Active(scene, "showNextLineupBtn") && !Active(scene, "host_AnswerText"));
         Assert.Equal(Color.red, ColorOf(scene, "host_LineupHolder/1"));
     }
 
