@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using Xunit;
 
@@ -50,6 +51,9 @@ public class BoardTests : SceneTest
         Assert.Equal("Empty Category", Text(scene, "boardHolder/3/0"));
         Assert.Equal("300", Text(scene, "boardHolder/5/0"));
         Assert.Equal(0.8f, ColorOf(scene, "boardHolder/5/1").r);
+        CultureInfo.CurrentCulture = new CultureInfo("en-US");
+        NewBoard("Dot");
+        Assert.Contains("\"strafeMultiplier\":0.5", Board("Dot"));
     }
 
     [Fact]

@@ -324,7 +324,7 @@ public class CreateScript : MonoBehaviour, IClick
         nameInput.text = "";
         collumsInput.text = "5";
         rowsInput.text = "5";
-        strafeMultiplierInput.text = "0,5";
+        strafeMultiplierInput.text = 0.5f.ToString();
         lastMultiplierInput.text = "2";
         doubleForLastInput.text = "5";
         standardColorPicker.Color = new Color(1f, 0.45f, 0.7f);
