@@ -696,7 +696,7 @@ public class CreateScript : MonoBehaviour, IClick
     public void ChangeQuestionType(int _value) {
         type = (QuestionType)_value;
 
-        if(_value == 2) {
+        if(type == QuestionType.Lineup) {
             DeleteImage(true);
             DeleteSound(true);
 
@@ -714,7 +714,7 @@ public class CreateScript : MonoBehaviour, IClick
             normalQuestion.SetActive(true);
         }
 
-        if(_value == 3) 
+        if(type == QuestionType.Map) 
         {
             pickLocation.SetActive(true);
         }
