@@ -994,8 +994,8 @@ public class CreateScript : MonoBehaviour, IClick
         }
 
         if(_files.Length != 0) {
-            Duel _question = BoardSaver.LoadDuelFromPath(_files[0]);
-            OpenDuel(_question);
+            Duel _duel = BoardSaver.LoadDuelFromPath(_files[0]);
+            OpenDuel(_duel);
         } else {
             ShowNoDuel();
         }
